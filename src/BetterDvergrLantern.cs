@@ -75,7 +75,7 @@ public sealed class BetterDvergrLantern : BaseUnityPlugin
         {
             // Removes any patches already applied before rethrowing, so no half-patched state
             // stays active.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             throw;
         }
     }
@@ -89,7 +89,7 @@ public sealed class BetterDvergrLantern : BaseUnityPlugin
                 belt.RemoveModel();
         }
 
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
     }
 
     private static bool IsLantern(ItemDrop.ItemData item)
