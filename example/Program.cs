@@ -28,7 +28,7 @@ player.HideHandItems();
 Time.PlayFrame(0.1f);
 Show("2. lantern lit in hand, hands hidden: the game hangs it on the back");
 player.EquipItem(player.GetInventory().GetAllItems()[1]);
-Show("2. axe equipped: the lantern is stowed on the belt");
+Show("2. axe equipped: the lantern is stowed on the belt (the back model goes at the next frame)");
 Time.PlayFrame(2f);
 Show("5, 6. a frame of 2 s: drained, drawn on the belt");
 grid.m_inventory = player.GetInventory();

@@ -152,7 +152,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory(8, 4);
+    protected readonly Inventory m_inventory = new Inventory(8, 4);
     internal ItemDrop.ItemData m_hiddenRightItem;
     internal ItemDrop.ItemData m_hiddenLeftItem;
 
