@@ -17,7 +17,7 @@ void Show(string step)
     Console.WriteLine($"{step}:\n  belt token on lantern {lantern.m_customData.ContainsKey(World.BeltKey)}, " +
         $"on player {player.m_customData.ContainsKey(World.BeltKey)}; durability {lantern.m_durability:F1}\n" +
         $"  model {(model ? $"shown, light on {World.Lit(player)}, rotation {model.localRotation}" : "none")}\n" +
-        $"  ZDO {zdo.GetLong("com.betterdvergrlantern.visual".GetStableHashCode(), 0L)}; " +
+        $"  ZDO {zdo.GetLong(World.VisualKey, 0L)}; " +
         $"remote copy's model {remote && World.Model(remote)}");
 }
 

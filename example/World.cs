@@ -4,6 +4,8 @@ using UnityEngine;
 public static class World
 {
     public const string BeltKey = "com.betterdvergrlantern.belt";
+    // Where the owner publishes the belt model (quality and variant) in the character's ZDO.
+    public static readonly int VisualKey = "com.betterdvergrlantern.visual".GetStableHashCode();
 
     // The "Lantern" prefab: its model under "attach", whose Light sits disabled on an inactive child.
     public static GameObject LanternPrefab()

@@ -191,7 +191,7 @@ public sealed class PluginTests : IDisposable
         Stow();
         Frames(1);
         Assert.True(World.Lit(player));
-        Assert.Equal((3L << 32) | 2L, zdo.GetLong("com.betterdvergrlantern.visual".GetStableHashCode(), 0L));
+        Assert.Equal((3L << 32) | 2L, zdo.GetLong(World.VisualKey, 0L));
         Assert.True(World.Lit(remote));
     }
 
@@ -212,7 +212,7 @@ public sealed class PluginTests : IDisposable
         player.m_dead = true;
         Frames(1);
         Assert.False(World.Model(player));
-        Assert.Equal(0L, zdo.GetLong("com.betterdvergrlantern.visual".GetStableHashCode(), -1L));
+        Assert.Equal(0L, zdo.GetLong(World.VisualKey, -1L));
     }
 
     [Fact]
